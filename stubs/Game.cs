@@ -28,8 +28,7 @@ public class InGameTranslator
     static string[] ShortStringsPaths(LanguageID lang)
     {
         string file = $"text/text_{LocalizationTranslator.LangShort(lang)}/strings.txt";
-        string[] mods = Directory.Exists("mods") ? Directory.GetDirectories("mods") : [];
-        return mods.Order().Select(mod => Path.Combine(mod, file)).Prepend(file).ToArray();
+        return Directory.GetDirectories("mods").Order().Select(mod => Path.Combine(mod, file)).Prepend(file).ToArray();
     }
 
     public void LoadShortStrings()
